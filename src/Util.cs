@@ -6,7 +6,6 @@ using BraveTra.Common;
 using BraveTra.Common.Log;
 using System.Net.Mail;
 using Quartz.Impl;
-using BraveTra.ITask;
 
 namespace BraveTra.TaskScheduler
 {
