@@ -245,6 +245,7 @@ namespace BraveTra.TaskScheduler
         private void StartTaskScheduler()
         {
             Initialize();
+            new Thread(CheckTaskHostSocketConnect) { IsBackground = true }.Start();
         }
         #endregion
 
@@ -346,6 +347,9 @@ namespace BraveTra.TaskScheduler
                     break;
                 case (int)RequestType.ReportTaskDllLog:
                     DoReportTaskDllLog(hsSocket, lengthAndCheckNo, funcid, buffer);
+                    break;
+                case (int)RequestType.StopTask:
+                    DoStopTask(hsSocket, lengthAndCheckNo, funcid, buffer);
                     break;
             }
         }
@@ -1099,6 +1103,7 @@ namespace BraveTra.TaskScheduler
                     else
                     {
                         task.ProcessId = myProcess.Id;
+                        SaveAllTaskHostProcessId();
                     }
                 }
                 catch (Exception e)
