@@ -19,8 +19,8 @@ namespace BraveTra.TaskScheduler.Tests
         {
             using (var run = new SchedulerRun(OneTask()).Start())
             {
+                Assert.True(SchedulerRun.Until(() => run.Output.Contains("任务信息(ID:1 Name:T1 Enable:True"), 5), run.Output);
                 Assert.Contains("已成功获取任务组信息(ID:1 Name:G)", run.Output);
-                Assert.Contains("任务信息(ID:1 Name:T1 Enable:True", run.Output);
                 using (var client = new TcpClient("127.0.0.1", run.Port)) Assert.True(client.Connected);
                 Assert.True(SchedulerRun.Until(() => (int)run.Group["Port"] == run.Port, 5));
                 Assert.Equal(Environment.MachineName, (string)run.Group["ComputerName"]);
