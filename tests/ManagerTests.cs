@@ -12,11 +12,6 @@ namespace BraveTra.TaskScheduler.Tests
     [Collection("scheduler")]
     public class ManagerTests
     {
-        private static JObject TaskInfo(int order)
-        {
-            return new JObject { { "TaskGroupName", "G" }, { "Order", order } };
-        }
-
         private static JArray LaterTasks(int beginSeconds = 3600)
         {
             return new JArray(SchedulerRun.Task(1, "FullTime", DateTime.Now.AddSeconds(beginSeconds), DateTime.Now.AddSeconds(beginSeconds + 60)),
@@ -54,7 +49,7 @@ namespace BraveTra.TaskScheduler.Tests
                 var batch = manager.WaitFrame(RequestType.TaskStatu, p => (string)p["汇报类型"] == "Batch");
                 Assert.Equal(new[] { "1_1", "1_2" }, JArray.Parse((string)batch["汇报内容"]).Select(p => (string)p["ID"]));
 
-                manager.Send(new TaskStatusDataPacker(ReportTaskStatusType.Single, TaskInfo(2).ToString()));
+                manager.Send(new TaskStatusDataPacker(ReportTaskStatusType.Single, SchedulerRun.TaskInfo(2).ToString()));
                 Assert.True(SchedulerRun.Until(() => manager.TaskStates("1_2").Count == 1, 5));
             }
         }
@@ -65,12 +60,12 @@ namespace BraveTra.TaskScheduler.Tests
             using (var run = new SchedulerRun(LaterTasks(3)).Start())
             using (var manager = new ManagerClient(run.Port))
             {
-                manager.Control(ControlTaskStatusType.Disable, TaskInfo(1));
+                manager.Control(ControlTaskStatusType.Disable, SchedulerRun.TaskInfo(1));
                 Assert.True(SchedulerRun.Until(() => manager.TaskStates("1_1").Any(p => !(bool)p["Enabled"]), 5));
                 Assert.True(SchedulerRun.Until(() => run.Log.Contains("任务已禁用,不调度任务"), 8), run.Log);
                 Assert.Empty(run.TaskHosts());
 
-                manager.Control(ControlTaskStatusType.Enable, TaskInfo(1));
+                manager.Control(ControlTaskStatusType.Enable, SchedulerRun.TaskInfo(1));
                 Assert.True(SchedulerRun.Until(() => manager.TaskStates("1_1").Any(p => (bool)p["Enabled"]), 5));
             }
         }
@@ -83,7 +78,7 @@ namespace BraveTra.TaskScheduler.Tests
             using (var manager = new ManagerClient(run.Port))
             {
                 var begin = DateTime.Now.AddSeconds(2);
-                var task = TaskInfo(1);
+                var task = SchedulerRun.TaskInfo(1);
                 task["TaskSchedulePolicy"] = SchedulerRun.Policy("FullTime", begin, begin.AddMinutes(1));
                 manager.Control(ControlTaskStatusType.UpdateTaskSchedulePolicy, task);
                 Assert.True(SchedulerRun.Until(() => run.Log.Contains("调度时间到") && run.Log.Contains("时间段:" + begin.ToString("HHmmss")), 8), run.Log);
@@ -154,11 +149,11 @@ namespace BraveTra.TaskScheduler.Tests
             using (var run = new SchedulerRun(LaterTasks()).Start())
             using (var manager = new ManagerClient(run.Port))
             {
-                manager.Control(ControlTaskStatusType.Start, TaskInfo(9));
+                manager.Control(ControlTaskStatusType.Start, SchedulerRun.TaskInfo(9));
                 manager.Send(new CtrlTaskStatusDataPacker(ControlTaskStatusType.Enable, "{bad", "tester"));
                 manager.Send(new TaskStatusDataPacker(ReportTaskStatusType.Single, "{bad"));
                 Assert.True(SchedulerRun.Until(() => run.Log.Contains("DoTaskStatus执行<%异常%>"), 5), run.Log);
-                Assert.Equal(2, run.Log.Split("DoControlTaskStatus执行<%异常%>").Length - 1);
+                Assert.Equal(2, SchedulerRun.Count(run.Log, "DoControlTaskStatus执行<%异常%>"));
 
                 manager.Send(new TaskStatusDataPacker(ReportTaskStatusType.Batch, ""));
                 Assert.NotNull(manager.WaitFrame(RequestType.TaskStatu, p => (string)p["汇报类型"] == "Batch"));

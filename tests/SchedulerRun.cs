@@ -102,6 +102,19 @@ namespace BraveTra.TaskScheduler.Tests
             };
         }
 
+        /// <summary>
+        /// The task's name in a manager's command: group name and order.
+        /// </summary>
+        public static JObject TaskInfo(int order)
+        {
+            return new JObject { { "TaskGroupName", "G" }, { "Order", order } };
+        }
+
+        public static int Count(string text, string part)
+        {
+            return text.Split(part).Length - 1;
+        }
+
         public static JObject Policy(string runStyle, DateTime begin, DateTime end, int successInterval = 0, int failureInterval = 0)
         {
             return new JObject

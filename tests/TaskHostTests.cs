@@ -19,11 +19,6 @@ namespace BraveTra.TaskScheduler.Tests
             return new JArray(SchedulerRun.Task(1, runStyle, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1), dll, successInterval, failureInterval));
         }
 
-        private static int Count(string text, string part)
-        {
-            return text.Split(part).Length - 1;
-        }
-
         [Fact]
         public void ManualStartRunsTheTaskHostRelaysItsReportsAndLogAndRecordsTheRun()
         {
@@ -31,7 +26,7 @@ namespace BraveTra.TaskScheduler.Tests
             using (var run = new SchedulerRun(tasks).Start())
             using (var manager = new ManagerClient(run.Port))
             {
-                manager.Control(ControlTaskStatusType.Start, new JObject { { "TaskGroupName", "G" }, { "Order", 1 } });
+                manager.Control(ControlTaskStatusType.Start, SchedulerRun.TaskInfo(1));
                 foreach (var type in new[] { ReportStatuType.Boot, ReportStatuType.BeginRun, ReportStatuType.RunIng, ReportStatuType.RunSucc, ReportStatuType.NotReady })
                 {
                     Assert.True(manager.WaitReport("1_1", type), type.ToString());
@@ -56,7 +51,7 @@ namespace BraveTra.TaskScheduler.Tests
             using (var manager = new ManagerClient(run.Port))
             {
                 Assert.True(SchedulerRun.Until(() => run.Output.Contains("1_1执行中"), 15), run.Output);
-                manager.Control(ControlTaskStatusType.Stop, new JObject { { "TaskGroupName", "G" }, { "Order", 1 } });
+                manager.Control(ControlTaskStatusType.Stop, SchedulerRun.TaskInfo(1));
                 Assert.True(manager.WaitReport("1_1", ReportStatuType.StopIng));
                 Assert.True(SchedulerRun.Until(() => run.TaskHosts().Count == 0, 5));
             }
@@ -85,7 +80,7 @@ namespace BraveTra.TaskScheduler.Tests
             tasks.Add(SchedulerRun.Task(2, "IntervalTime", DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1), "missing.dll", 60, 2));
             using (var run = new SchedulerRun(tasks).Start())
             {
-                Assert.True(SchedulerRun.Until(() => Count(run.Output, "1_1执行成功") >= 2 && Count(run.Output, "1_2任务DLL不存在") >= 2, 15), run.Output);
+                Assert.True(SchedulerRun.Until(() => SchedulerRun.Count(run.Output, "1_1执行成功") >= 2 && SchedulerRun.Count(run.Output, "1_2任务DLL不存在") >= 2, 15), run.Output);
                 Assert.Contains("间隔时间，调度执行任务", run.Log);
                 Assert.True(SchedulerRun.Until(() => run.Data["RunRecords"].Any(p => (int)p["TrantaskId"] == 1 && (int)p["SuccTimes"] >= 2), 5));
             }
@@ -96,7 +91,7 @@ namespace BraveTra.TaskScheduler.Tests
         {
             using (var run = new SchedulerRun(InRange("FullTime", "missing.dll")).Start())
             {
-                Assert.True(SchedulerRun.Until(() => Count(run.Output, "1_1任务DLL不存在") >= 2, 15), run.Output);
+                Assert.True(SchedulerRun.Until(() => SchedulerRun.Count(run.Output, "1_1任务DLL不存在") >= 2, 15), run.Output);
                 Assert.Contains("重试启动时间到", run.Log);
             }
         }
