@@ -28,6 +28,7 @@ namespace BraveTra.TaskScheduler
 
        
         private static bool IsStartException = false;//启动异常
+        private static ControlCtrlDelegate newDelegate;//交给SetConsoleCtrlHandler的委托，须一直被引用
         /// <summary>
         /// 服务器端Socket相关
         /// </summary>
@@ -132,7 +133,7 @@ namespace BraveTra.TaskScheduler
                 AppDomain.CurrentDomain.UnhandledException
                     += new UnhandledExceptionEventHandler(UnhandledExceptionEventHandler);
 
-                ControlCtrlDelegate newDelegate = new ControlCtrlDelegate(HandlerRoutine);
+                newDelegate = new ControlCtrlDelegate(HandlerRoutine);
                 bool isSet = SetConsoleCtrlHandler(newDelegate, true);
 
                 ConfigConst.LoadFunctionNumberConf();
