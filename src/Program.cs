@@ -1369,7 +1369,7 @@ namespace BraveTra.TaskScheduler
                     }
                     string logStr = string.Format("起始时间:{0} 结束时间:{1} 执行日期:{2} 执行时间{3} 是否成功:{4}", beginTime, endTime, runStartTimeDate, runStartTime, isSuccess);
                     Common.Log.Log.SchedulerWriteLog(LogLevel.LogInfo, task.TaskGroupOrder, task.ID, "任务执行结果记录", logStr);
-                    Util.AddTaskRunSucc(task, beginTime, endTime, runStartTimeDate, runStartTime, 1);
+                    Util.AddTaskRunSucc(task, beginTime, endTime, runStartTimeDate, runStartTime, isSuccess ? 1 : 0);
                 }
             }
             catch (Exception ex) { }

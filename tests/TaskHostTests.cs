@@ -83,6 +83,8 @@ namespace BraveTra.TaskScheduler.Tests
                 Assert.True(SchedulerRun.Until(() => SchedulerRun.Count(run.Output, "1_1执行成功") >= 2 && SchedulerRun.Count(run.Output, "1_2任务DLL不存在") >= 2, 15), run.Output);
                 Assert.Contains("间隔时间，调度执行任务", run.Log);
                 Assert.True(SchedulerRun.Until(() => run.Data["RunRecords"].Any(p => (int)p["TrantaskId"] == 1 && (int)p["SuccTimes"] >= 2), 5));
+                Assert.True(SchedulerRun.Until(() => run.Data["RunRecords"].Any(p => (int)p["TrantaskId"] == 2), 5));
+                Assert.DoesNotContain(run.Data["RunRecords"], p => (int)p["TrantaskId"] == 2 && (int)p["SuccTimes"] != 0);
             }
         }
 
