@@ -178,7 +178,7 @@ namespace BraveTra.Common
         {
             try
             {
-                var process = Process.GetProcessById(pid);
+                using var process = Process.GetProcessById(pid);
                 if (processName == null || process.ProcessName == processName)
                 {
                     process.Kill();
@@ -194,7 +194,8 @@ namespace BraveTra.Common
             if (pid == 0) return false;
             try
             {
-                return !Process.GetProcessById(pid).HasExited;
+                using var process = Process.GetProcessById(pid);
+                return !process.HasExited;
             }
             catch (Exception)
             {

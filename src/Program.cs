@@ -713,8 +713,8 @@ namespace BraveTra.TaskScheduler
                     {
                         case ControlTaskStatusType.Start:
                             //启动
-                            bool isTaskHostExist = Utility.IsTaskHostProcessExist(currTask.ProcessId);
-                            if (currTask.TaskRunStatus != TaskRunStatus.NotReady
+                            bool isTaskHostExist = currTask != null && Utility.IsTaskHostProcessExist(currTask.ProcessId);
+                            if (currTask != null && currTask.TaskRunStatus != TaskRunStatus.NotReady
                                 && isTaskHostExist)
                             {
                                 Common.Log.Log.SchedulerWriteLog(LogLevel.LogInfo, currTask.TaskGroupOrder, currTask.ID, "收到执行任务命令", "此任务不是就绪状态，忽略此命令");
@@ -1090,7 +1090,7 @@ namespace BraveTra.TaskScheduler
                         Utility.UrlEncode(ConfigConst.SchedulerIP.Trim() == "" ? "127.0.0.1" : ConfigConst.SchedulerIP),
                         Utility.UrlEncode(ConfigConst.SchedulerPort.ToString()), Utility.UrlEncode(group.ToJsonString()),
                         Utility.UrlEncode(task.ToJsonString()),
-                        @operator == "" ? "0" : @operator, Utility.UrlEncode(isAutoStart.ToString()));
+                        @operator == "" ? "0" : Utility.UrlEncode(@operator), Utility.UrlEncode(isAutoStart.ToString()));
                     var myProcess = new System.Diagnostics.Process();
                     myProcess.StartInfo.FileName = ConfigConst.GetTaskHostDll();
                     myProcess.StartInfo.Arguments = strArgs;
@@ -1106,6 +1106,7 @@ namespace BraveTra.TaskScheduler
                         task.ProcessId = myProcess.Id;
                         SaveAllTaskHostProcessId();
                     }
+                    myProcess.Dispose();
                 }
                 catch (Exception e)
                 {
@@ -1372,7 +1373,10 @@ namespace BraveTra.TaskScheduler
                     Util.AddTaskRunSucc(task, beginTime, endTime, runStartTimeDate, runStartTime, isSuccess ? 1 : 0);
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex)
+            {
+                Common.Log.Log.SchedulerWriteLog(LogLevel.LogInfo, task.TaskGroupOrder, task.ID, "任务执行结果记录<%异常%>", ex.Message + "\n" + ex.StackTrace);
+            }
         }
 
         #endregion

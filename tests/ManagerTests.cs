@@ -144,7 +144,7 @@ namespace BraveTra.TaskScheduler.Tests
         }
 
         [Fact]
-        public void UnknownTaskOrMalformedJsonIsLoggedAndServingGoesOn()
+        public void UnknownTaskIsIgnoredMalformedJsonIsLoggedAndServingGoesOn()
         {
             using (var run = new SchedulerRun(LaterTasks()).Start())
             using (var manager = new ManagerClient(run.Port))
@@ -153,7 +153,7 @@ namespace BraveTra.TaskScheduler.Tests
                 manager.Send(new CtrlTaskStatusDataPacker(ControlTaskStatusType.Enable, "{bad", "tester"));
                 manager.Send(new TaskStatusDataPacker(ReportTaskStatusType.Single, "{bad"));
                 Assert.True(SchedulerRun.Until(() => run.Log.Contains("DoTaskStatus执行<%异常%>"), 5), run.Log);
-                Assert.Equal(2, SchedulerRun.Count(run.Log, "DoControlTaskStatus执行<%异常%>"));
+                Assert.Equal(1, SchedulerRun.Count(run.Log, "DoControlTaskStatus执行<%异常%>"));
 
                 manager.Send(new TaskStatusDataPacker(ReportTaskStatusType.Batch, ""));
                 Assert.NotNull(manager.WaitFrame(RequestType.TaskStatu, p => (string)p["汇报类型"] == "Batch"));
