@@ -714,8 +714,8 @@ namespace BraveTra.TaskScheduler
                         case ControlTaskStatusType.Start:
                             //启动
                             bool isTaskHostExist = currTask != null && Utility.IsTaskHostProcessExist(currTask.ProcessId);
-                            if (currTask != null && currTask.TaskRunStatus != TaskRunStatus.NotReady
-                                && isTaskHostExist)
+                            if (isTaskHostExist
+                                && currTask.TaskRunStatus != TaskRunStatus.NotReady)
                             {
                                 Common.Log.Log.SchedulerWriteLog(LogLevel.LogInfo, currTask.TaskGroupOrder, currTask.ID, "收到执行任务命令", "此任务不是就绪状态，忽略此命令");
                                 return;
