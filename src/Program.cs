@@ -28,7 +28,7 @@ namespace BraveTra.TaskScheduler
 
        
         private static bool IsStartException = false;//启动异常
-        private static ControlCtrlDelegate newDelegate;//交给SetConsoleCtrlHandler的委托，须一直被引用
+        private static ControlCtrlDelegate controlCtrlDelegate;//交给SetConsoleCtrlHandler的委托，须一直被引用
         /// <summary>
         /// 服务器端Socket相关
         /// </summary>
@@ -133,8 +133,8 @@ namespace BraveTra.TaskScheduler
                 AppDomain.CurrentDomain.UnhandledException
                     += new UnhandledExceptionEventHandler(UnhandledExceptionEventHandler);
 
-                newDelegate = new ControlCtrlDelegate(HandlerRoutine);
-                bool isSet = SetConsoleCtrlHandler(newDelegate, true);
+                controlCtrlDelegate = new ControlCtrlDelegate(HandlerRoutine);
+                bool isSet = SetConsoleCtrlHandler(controlCtrlDelegate, true);
 
                 ConfigConst.LoadFunctionNumberConf();
                 string baseDir = ConfigConst.GetRootPath();
@@ -147,15 +147,15 @@ namespace BraveTra.TaskScheduler
                 {
                     TaskGroup taskGroup = Util.LoadTaskGroup(gid);
                     taskGroupList.Add(taskGroup);
-                    string tmpior = string.Format("已成功获取任务组信息(ID:{0} Name:{1})", taskGroup.GroupOrder, taskGroup.GroupName);
-                    ConsoleWrite.Instance.WriteLine(tmpior);
-                    BraveTra.Common.Log.Log.SchedulerWriteLog(LogLevel.LogInfo, 0, "", "加载任务组", tmpior);
+                    string msgInfo = string.Format("已成功获取任务组信息(ID:{0} Name:{1})", taskGroup.GroupOrder, taskGroup.GroupName);
+                    ConsoleWrite.Instance.WriteLine(msgInfo);
+                    BraveTra.Common.Log.Log.SchedulerWriteLog(LogLevel.LogInfo, 0, "", "加载任务组", msgInfo);
                     if (taskGroup.SchedulerIpAddr.Trim() != "" && taskGroup.SchedulerPort != 0)//任务组下已有运行的调度器
                     {
                         IsStartException = true;
 
-                        tmpior = string.Format("已有调度器(Name:{0} IP:{1} Port:{2})\n运行任务组(ID:{3} Name:{4})\n请先关闭其他调度器!", taskGroup.SchedulerComputerName, taskGroup.SchedulerIpAddr, taskGroup.SchedulerPort, taskGroup.GroupOrder, taskGroup.GroupName);
-                        ConsoleWrite.Instance.WriteLine(tmpior);
+                        msgInfo = string.Format("已有调度器(Name:{0} IP:{1} Port:{2})\n运行任务组(ID:{3} Name:{4})\n请先关闭其他调度器!", taskGroup.SchedulerComputerName, taskGroup.SchedulerIpAddr, taskGroup.SchedulerPort, taskGroup.GroupOrder, taskGroup.GroupName);
+                        ConsoleWrite.Instance.WriteLine(msgInfo);
 
                         ConsoleWrite.Instance.WriteLine("是否继续运行:Y/N?");
                         string inputstr = Console.ReadLine();
@@ -610,12 +610,12 @@ namespace BraveTra.TaskScheduler
                     }
                     if (socketRelationList.Count > 1)
                     {
-                        foreach (var kv in socketRelationList)
+                        foreach (var serverSocket in socketRelationList)
                         {
-                            if (kv.HSSocket != hsSocket)
+                            if (serverSocket.HSSocket != hsSocket)
                             {
-                                server.RemoveSocket(kv.Socket);
-                                kv.HSSocket.Dispose();
+                                server.RemoveSocket(serverSocket.Socket);
+                                serverSocket.HSSocket.Dispose();
                             }
                         }
                     }
