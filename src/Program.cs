@@ -100,7 +100,7 @@ namespace BraveTra.TaskScheduler
                 var dataPacker = new DataPacker((int)RequestType.StopScheduler, null);
                 socket.Send(dataPacker.ToBytes());
             }
-            catch (Exception e) { }
+            catch (Exception) { }
 
 
             Utility.KillAllTaskHostProcess();
@@ -134,7 +134,7 @@ namespace BraveTra.TaskScheduler
                     += new UnhandledExceptionEventHandler(UnhandledExceptionEventHandler);
 
                 controlCtrlDelegate = new ControlCtrlDelegate(HandlerRoutine);
-                bool isSet = SetConsoleCtrlHandler(controlCtrlDelegate, true);
+                SetConsoleCtrlHandler(controlCtrlDelegate, true);
 
                 ConfigConst.LoadFunctionNumberConf();
                 string baseDir = ConfigConst.GetRootPath();
@@ -230,7 +230,6 @@ namespace BraveTra.TaskScheduler
 
         private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            Exception ex = (Exception)e.ExceptionObject;
         }
 
         private static void CurrentDomain_ProcessExit(object sender, EventArgs e)
@@ -401,13 +400,13 @@ namespace BraveTra.TaskScheduler
                     if (taskBoot != null)
                     {
                         taskBoot.TaskRunStatus = Common.TaskRunStatus.BootIng;
-                        taskBoot.TaskRunProcess = (reportInfo == null ? "0" : reportInfo.ToString()) + "%";
+                        taskBoot.TaskRunProcess = (reportInfo ?? "0") + "%";
 
                         ReportTaskStatus(taskBoot);
 
                         Common.Log.Log.SchedulerWriteLog(LogLevel.LogInfo, taskBoot.TaskGroupOrder, taskBoot.ID, "TaskHost汇报任务启动进度:", taskBoot.TaskRunProcess);
                     }
-                    ConsoleWrite.Instance.WriteLine(string.Format("{0}  启动进度 :{1}", sourceID == null ? "" : sourceID.ToString(), (reportInfo == null ? "0" : reportInfo.ToString()) + "%"));
+                    ConsoleWrite.Instance.WriteLine(string.Format("{0}  启动进度 :{1}", sourceID ?? "", (reportInfo ?? "0") + "%"));
                     break;
 
                 case Common.Communication.ReportStatuType.StopIng://任务停止中
@@ -415,13 +414,13 @@ namespace BraveTra.TaskScheduler
                     if (taskStopIng != null)
                     {
                         taskStopIng.TaskRunStatus = Common.TaskRunStatus.StopIng;
-                        taskStopIng.TaskRunProcess = (reportInfo == null ? "0" : reportInfo.ToString()) + "%";
+                        taskStopIng.TaskRunProcess = (reportInfo ?? "0") + "%";
 
                         ReportTaskStatus(taskStopIng);
 
                         Common.Log.Log.SchedulerWriteLog(LogLevel.LogInfo, taskStopIng.TaskGroupOrder, taskStopIng.ID, "TaskHost汇报任务停止进度:", taskStopIng.TaskRunProcess);
                     }
-                    ConsoleWrite.Instance.WriteLine(string.Format("{0}  停止进度 :{1}", sourceID == null ? "" : sourceID.ToString(), (reportInfo == null ? "0" : reportInfo.ToString()) + "%"));
+                    ConsoleWrite.Instance.WriteLine(string.Format("{0}  停止进度 :{1}", sourceID ?? "", (reportInfo ?? "0") + "%"));
                     break;
 
                 case Common.Communication.ReportStatuType.NotReady://任务转为就绪
@@ -653,7 +652,6 @@ namespace BraveTra.TaskScheduler
                     {
                         Common.Log.Log.SchedulerWriteLog(LogLevel.LogInfo, task.TaskGroupOrder, task.ID, "TaskHost退出响应", "向TaskHost发出退出进程响应");
                         taskHostSocket.Send(taskDataPacker.ToBytes());
-                        var currTime = DateTime.Now;
                         string msgInfo = string.Format("{0}-任务转为就绪状态", task.ID);
                         string msgDescription = string.Format("{0}-任务转为就绪状态", task.ID);
                         ShowMsg(msgInfo);
@@ -906,7 +904,7 @@ namespace BraveTra.TaskScheduler
                     server.SendToTaskHost(taskHostDataPacker);
                     server.Stop();
                 }
-                catch (Exception e) { }
+                catch (Exception) { }
                 finally
                 {
                     Environment.Exit(0);//结束掉所有进程，包括创建的线程，并停止执行堆栈
@@ -1000,7 +998,7 @@ namespace BraveTra.TaskScheduler
                     try
                     {
                         taskCronSchedulerUnit.TaskCronEventHandler += new TaskEventHandler(task_TaskCronEventHandler);
-                        bool ret = SingletonScheduler.ScheduleJob(taskCronSchedulerUnit);
+                        SingletonScheduler.ScheduleJob(taskCronSchedulerUnit);
                         Common.Log.Log.SchedulerWriteLog(LogLevel.LogInfo, int.Parse(taskCronSchedulerUnit.TaskGroupOrder), taskCronSchedulerUnit.TaskOrder, "加入调度", "任务加入自动调度");
                     }
                     catch (Exception e2)
@@ -1321,8 +1319,7 @@ namespace BraveTra.TaskScheduler
                     {
                         interval = task.TaskSchedulePolicy.FailureRunInterval;
                     }
-                    var currTime = DateTime.Now;
-                    var newCronTime = new CronTime(currTime.AddSeconds(interval));
+                    var newCronTime = new CronTime(DateTime.Now.AddSeconds(interval));
                     task.TaskSchedulePolicy.SuccessNextRunTime = newCronTime;
                     TaskCronSchedulerUnit unit = new TaskCronSchedulerUnit(newCronTime, task.TaskGroupOrder.ToString(), task.Order.ToString());
                     unit.TaskCronEventHandler += new TaskEventHandler(task_TaskCronEventHandler);

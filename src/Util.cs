@@ -47,7 +47,7 @@ namespace BraveTra.TaskScheduler
                 // callers always get a group or an exception.
                 if (taskGroupLst.Count == 0)
                 {
-                    throw new Exception(string.Format("获取不到指定任务组信息!"));
+                    throw new Exception("获取不到指定任务组信息!");
                 }
                 return taskGroupLst.FirstOrDefault();
             }
@@ -110,7 +110,7 @@ namespace BraveTra.TaskScheduler
         {
             // This call is not wrapped, so a service failure propagates to the caller unlogged. A
             // null group config is saved as an empty string.
-            List<Tpub_tran_modgroupOut> lst = new LSYW_Controller().pub_tran_modgroup(new Tpub_tran_modgroupIn()
+            new LSYW_Controller().pub_tran_modgroup(new Tpub_tran_modgroupIn()
                 {
                     TaskgroupId = taskGroup.GroupOrder,
                     TaskgroupName = taskGroup.GroupName,
@@ -129,7 +129,7 @@ namespace BraveTra.TaskScheduler
         {
             try
             {
-                List<Tjc_tran_addrunsuccOut> lst = new LSYW_Controller().jc_tran_addrunsucc(new Tjc_tran_addrunsuccIn()
+                new LSYW_Controller().jc_tran_addrunsucc(new Tjc_tran_addrunsuccIn()
                     {
                         TaskgroupId = task.TaskGroupOrder,
                         TrantaskId = task.Order,
