@@ -952,8 +952,7 @@ namespace BraveTra.TaskScheduler
             {
                 Utility.KillAllTaskHostProcess();//杀掉相关进程
                 //初始化所有任务为就绪状态
-                int k = 0;
-                for (; k < SingletonScheduler.TaskList.Count; k++)
+                for (int k = 0; k < SingletonScheduler.TaskList.Count; k++)
                 {
                     TaskConfig task = SingletonScheduler.TaskList[k];
                     task.TaskRunStatus = TaskRunStatus.NotReady;
@@ -962,8 +961,7 @@ namespace BraveTra.TaskScheduler
 
                 SingletonScheduler.TaskCronSchedulerUnitList = new List<TaskCronSchedulerUnit>();//新建调度时间点调度器
                 //设置
-                int i = 0;
-                for (; i < SingletonScheduler.TaskList.Count; i++)
+                for (int i = 0; i < SingletonScheduler.TaskList.Count; i++)
                 {
                     TaskConfig task = SingletonScheduler.TaskList[i];
                     if (task.TaskSchedulePolicy == null) continue;
