@@ -137,9 +137,9 @@ namespace BraveTra.TaskScheduler.Tests
                 manager.Send(new DataPacker((int)RequestType.StopScheduler, null));
                 Assert.NotNull(manager.WaitFrame(RequestType.StopScheduler, p => true));
                 Assert.True(run.Process.WaitForExit(10000));
-                Assert.Contains("调度器停止...", run.Output);
+                Assert.True(SchedulerRun.Until(() => run.Output.Contains("调度器停止..."), 5), run.Output);
                 Assert.Equal(0, (int)run.Group["Port"]);
-                Assert.Empty(run.TaskHosts());
+                Assert.True(SchedulerRun.Until(() => run.TaskHosts().Count == 0, 5));
             }
         }
 

@@ -35,10 +35,12 @@ namespace BraveTra.TaskScheduler.Tests
         public readonly int Port;
         public Process Process;
         private readonly StringBuilder output = new StringBuilder();
+        private readonly int taskCount;
 
         public SchedulerRun(JArray tasks, JObject groupConfig = null, Dictionary<string, string> settings = null, string dir = null)
         {
             if (dir != null) Dir = dir;
+            taskCount = tasks.Count;
             CopyDirectory(BuildDir, Dir);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -58,7 +60,16 @@ namespace BraveTra.TaskScheduler.Tests
         }
 
         public string DataFile { get { return Path.Combine(Dir, "LSYWData.json"); } }
-        public JObject Data { get { return JObject.Parse(File.ReadAllText(DataFile)); } }
+        public JObject Data
+        {
+            get
+            {
+                // The business-service stand-in rewrites the file in place, so a read can find it empty or cut short.
+                JObject data = null;
+                Until(() => { try { data = JObject.Parse(File.ReadAllText(DataFile)); } catch (Exception) { } return data != null; }, 5);
+                return data;
+            }
+        }
         public JObject Group { get { return (JObject)Data["Groups"][0]; } }
 
         public string Output { get { lock (output) return output.ToString(); } }
@@ -140,7 +151,9 @@ namespace BraveTra.TaskScheduler.Tests
             Process.Start();
             Process.BeginOutputReadLine();
             if (input != null) Process.StandardInput.WriteLine(input);
-            Assert.True(Until(() => Output.Contains("等待客户机进行连接") || Process.HasExited, 20), Output);
+            // Each task's one range puts its begin and end times into the schedule; a command sent before that
+            // would change the task and time lists while the scheduler is still initializing them.
+            Assert.True(Until(() => Output.Contains("等待客户机进行连接") && Count(Log, "加入调度") >= 2 * taskCount || Process.HasExited, 20), Output);
             return this;
         }
 

@@ -56,7 +56,7 @@ namespace BraveTra.TaskScheduler.Tests
                 run.Signal(SchedulerRun.SIGINT);
                 Assert.True(run.Process.WaitForExit(10000));
                 Assert.Equal(new object[] { "", "", 0 }, new object[] { (string)run.Group["ComputerName"], (string)run.Group["IpAddress"], (int)run.Group["Port"] });
-                Assert.Empty(run.TaskHosts());
+                Assert.True(SchedulerRun.Until(() => run.TaskHosts().Count == 0, 5));
             }
         }
     }

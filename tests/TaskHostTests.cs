@@ -35,12 +35,12 @@ namespace BraveTra.TaskScheduler.Tests
                 Assert.Contains("1_1", (string)manager.WaitFrame(RequestType.ReportTaskDllLog, p => true)["日志实体类"]);
                 var states = manager.TaskStates("1_1").Select(p => (int)p["TaskRunStatus"]).ToList();
                 Assert.Equal(new[] { 1, 2, 0 }, states.Distinct());
-                Assert.Contains("  启动进度 :100%", run.Output);
+                Assert.True(SchedulerRun.Until(() => run.Output.Contains("  启动进度 :100%"), 5), run.Output);
                 Assert.Contains("TaskHost退出响应", run.Log);
                 Assert.Contains("不加入间隔调度", run.Log);
                 Assert.DoesNotContain("加入下次间隔时间调度", run.Log);
                 Assert.True(SchedulerRun.Until(() => run.Data["RunRecords"].Count() == 1, 5));
-                Assert.Empty(run.TaskHosts());
+                Assert.True(SchedulerRun.Until(() => run.TaskHosts().Count == 0, 5));
             }
         }
 
