@@ -60,16 +60,7 @@ namespace BraveTra.TaskScheduler.Tests
         }
 
         public string DataFile { get { return Path.Combine(Dir, "LSYWData.json"); } }
-        public JObject Data
-        {
-            get
-            {
-                // The business-service stand-in rewrites the file in place, so a read can find it empty or cut short.
-                JObject data = null;
-                Until(() => { try { data = JObject.Parse(File.ReadAllText(DataFile)); } catch (Exception) { } return data != null; }, 5);
-                return data;
-            }
-        }
+        public JObject Data { get { return JObject.Parse(File.ReadAllText(DataFile)); } }
         public JObject Group { get { return (JObject)Data["Groups"][0]; } }
 
         public string Output { get { lock (output) return output.ToString(); } }

@@ -100,7 +100,10 @@ namespace BraveTra.Common
                 var result = work(data).ToList();
                 if (isWrite)
                 {
-                    File.WriteAllText(file, Newtonsoft.Json.JsonConvert.SerializeObject(data, Newtonsoft.Json.Formatting.Indented));
+                    //先写临时文件再替换,其他进程(另一调度器)读到的总是完整的文件
+                    string tempFile = file + "." + Environment.ProcessId + ".tmp";
+                    File.WriteAllText(tempFile, Newtonsoft.Json.JsonConvert.SerializeObject(data, Newtonsoft.Json.Formatting.Indented));
+                    File.Move(tempFile, file, true);
                 }
                 return result;
             }
