@@ -1087,7 +1087,7 @@ namespace BraveTra.TaskScheduler
                         Utility.UrlEncode(ConfigConst.SchedulerPort.ToString()), Utility.UrlEncode(group.ToJsonString()),
                         Utility.UrlEncode(task.ToJsonString()),
                         @operator == "" ? "0" : Utility.UrlEncode(@operator), Utility.UrlEncode(isAutoStart.ToString()));
-                    var myProcess = new System.Diagnostics.Process();
+                    using var myProcess = new System.Diagnostics.Process();
                     myProcess.StartInfo.FileName = ConfigConst.GetTaskHostDll();
                     myProcess.StartInfo.Arguments = strArgs;
 
@@ -1102,7 +1102,6 @@ namespace BraveTra.TaskScheduler
                         task.ProcessId = myProcess.Id;
                         SaveAllTaskHostProcessId();
                     }
-                    myProcess.Dispose();
                 }
                 catch (Exception e)
                 {
